@@ -167,7 +167,7 @@ namespace PptServer
                 pptApp.Activate();
 				MsoTriState True = MsoTriState.msoTrue;
 				pp = pptApp.Presentations.Open(fileNameOut,True,True,True);
-				pp.SaveAs(@"c:\test",PowerPoint.PpSaveAsFileType.ppSaveAsJPG,True);
+				pp.SaveAs(@"C:\test",PowerPoint.PpSaveAsFileType.ppSaveAsJPG,True);
 
 				//send number of slides to client
 				int slideCount = pp.Slides.Count;
@@ -305,7 +305,7 @@ namespace PptServer
               tempbuf = remoteServer.readFile(stream,fileSize);
               
               FileStream outstr = new FileStream("C:\\fyp_presentation.ppt",
-                        FileMode.OpenOrCreate);
+                        FileMode.Create);
 
               outstr.Write( tempbuf,0,tempbuf.Length);
 
