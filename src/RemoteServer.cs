@@ -197,7 +197,8 @@ namespace PptServer
             //send a message back to form
             EventDelegate handler = myEvent;
             if (handler != null)
-                handler(this, args);
+                lock (this) //one message at a time: the listener and the client thread both write to the form's log
+                    handler(this, args);
         }
 
         private void ShowMessage(String message)
