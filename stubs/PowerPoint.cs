@@ -9,7 +9,7 @@ using System.IO;
 
 namespace Microsoft.Office.Core
 {
-	public enum MsoTriState { msoTrue = -1, msoFalse = 0 }
+	public enum MsoTriState { msoTrue = -1 }
 }
 
 namespace PowerPoint

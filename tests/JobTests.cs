@@ -159,9 +159,7 @@ namespace PptServer.Tests
 		public void ExitButton_ClosesWindowAndStopsServer()
 		{
 			form.Show();
-			port = FreePort();
-			Field<TextBox>("txtServerPort").Text = port.ToString();
-			Click("cmdStart_Click");
+			Listen();
 			Click("cmdExit_Click");
 			Assert.False(form.Visible);
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
@@ -169,10 +167,18 @@ namespace PptServer.Tests
 
 		private void Start()
 		{
-			port = FreePort();
+			Listen();
+			Connect();
+		}
+
+		private void Listen()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
 			Field<TextBox>("txtServerPort").Text = port.ToString();
 			Click("cmdStart_Click");
-			Connect();
 		}
 
 		private void StartShow(int slides)
@@ -230,15 +236,6 @@ namespace PptServer.Tests
 			while (!done() && DateTime.Now < end)
 				Thread.Sleep(20);
 			Assert.True(done());
-		}
-
-		private static int FreePort()
-		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int free = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return free;
 		}
 
 		private T Field<T>(string name)
