@@ -18,6 +18,7 @@ namespace PptServer.Tests
 		private readonly Form1 form = new Form1();
 		private readonly RemoteServer codec = new RemoteServer(0);
 		private readonly StringWriter powerPoint = new StringWriter();
+		private readonly TextWriter printing;
 		private readonly TextWriter console = Console.Out;
 		private int port;
 		private NetworkStream stream;
@@ -25,7 +26,8 @@ namespace PptServer.Tests
 		public JobTests()
 		{
 			//what the PowerPoint stand-in prints
-			Console.SetOut(TextWriter.Synchronized(powerPoint));
+			printing = TextWriter.Synchronized(powerPoint);
+			Console.SetOut(printing);
 		}
 
 		public void Dispose()
@@ -120,7 +122,7 @@ namespace PptServer.Tests
 			Send("stroke");
 			Send("0,17,34,51,68,85,102,");
 			WaitFor(() => Shown("line (162, 216) to (270, 324) on slide 1"));
-			Assert.Contains("line (54, 108) to (162, 216) on slide 1", powerPoint.ToString());
+			Assert.Contains("line (54, 108) to (162, 216) on slide 1", Printed);
 		}
 
 		[Fact]
@@ -130,7 +132,7 @@ namespace PptServer.Tests
 			Send("quit");
 			stream.ReadTimeout = 5000;
 			Assert.Equal(0, stream.Read(new byte[1], 0, 1));
-			Assert.Contains("slide show ended", powerPoint.ToString());
+			Assert.Contains("slide show ended", Printed);
 
 			//a person's pause: the old client's thread ends before the next one connects
 			Field<RemoteServer>("remoteServer").clientThread.Join(5000);
@@ -224,10 +226,16 @@ namespace PptServer.Tests
 			get { return Field<TextBox>("txtInfo").Text; }
 		}
 
+		//read under the lock that the server's threads print under
+		private string Printed
+		{
+			get { lock (printing) return powerPoint.ToString(); }
+		}
+
 		//the last line that the PowerPoint stand-in printed ends with this
 		private bool Shown(string text)
 		{
-			return powerPoint.ToString().TrimEnd().EndsWith(text);
+			return Printed.TrimEnd().EndsWith(text);
 		}
 
 		private static void WaitFor(Func<bool> done)
