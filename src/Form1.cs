@@ -155,6 +155,11 @@ namespace PptServer
 
 		private void RemoteServer_MessageReceived(object sender, RemoteServerEventArgs e)
 		{
+			if (InvokeRequired) //the server raises its messages on its own threads
+			{
+				Invoke(new RemoteServer.EventDelegate(RemoteServer_MessageReceived), sender, e);
+				return;
+			}
 			//display message received
 			txtInfo.Text = txtInfo.Text + e.message + "\r\n";
 		 

@@ -59,6 +59,7 @@ namespace PptServer
 
             //create a thread for listening for a connection
             serverThread = new Thread(new ThreadStart(ListenServer));
+            serverThread.IsBackground = true; //closing the window ends the program
             serverThread.Start();
         }
 
@@ -171,7 +172,10 @@ namespace PptServer
                     m_Message = "Accepted client ... ";
                     ShowMessage(m_Message);
                     clientThread = new Thread(new ThreadStart(readServer));
+                    clientThread.IsBackground = true;
                     clientThread.Start();
+                    //one client at a time: clientConn and the form's presentation are this client's until it leaves
+                    clientThread.Join();
 
                 }
             }
@@ -197,8 +201,7 @@ namespace PptServer
             //send a message back to form
             EventDelegate handler = myEvent;
             if (handler != null)
-                lock (this) //one message at a time: the listener and the client thread both write to the form's log
-                    handler(this, args);
+                handler(this, args);
         }
 
         private void ShowMessage(String message)

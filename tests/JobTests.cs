@@ -20,6 +20,7 @@ namespace PptServer.Tests
 		private readonly StringWriter powerPoint = new StringWriter();
 		private readonly TextWriter printing;
 		private readonly TextWriter console = Console.Out;
+		private readonly Thread window;
 		private int port;
 		private NetworkStream stream;
 
@@ -28,6 +29,14 @@ namespace PptServer.Tests
 			//what the PowerPoint stand-in prints
 			printing = TextWriter.Synchronized(powerPoint);
 			Console.SetOut(printing);
+			//the window runs on a thread of its own, as under Main, and a control used from another thread throws
+			Control.CheckForIllegalCrossThreadCalls = true;
+			bool shown = false;
+			form.Shown += delegate { shown = true; };
+			window = new Thread(() => Application.Run(form));
+			window.SetApartmentState(ApartmentState.STA);
+			window.Start();
+			WaitFor(() => shown);
 		}
 
 		public void Dispose()
@@ -43,14 +52,14 @@ namespace PptServer.Tests
 				}
 				server.StopServer();
 			}
-			form.Dispose();
+			if (form.Visible)
+				OnWindow(form.Close);
 			Console.SetOut(console);
 		}
 
 		[Fact]
 		public void Start_ShowsRemoteServerWindow()
 		{
-			form.Show();
 			Assert.Equal("Remote Server", form.Text);
 			Assert.Equal("8000", Field<TextBox>("txtServerPort").Text);
 			Assert.Equal("StartServer", Field<Button>("cmdStart").Text);
@@ -61,10 +70,13 @@ namespace PptServer.Tests
 		[Fact]
 		public void StartServer_ListensOnPortAndLogsEachMessage()
 		{
+			Thread writer = null;
+			Field<TextBox>("txtInfo").TextChanged += delegate { writer = Thread.CurrentThread; };
 			Start();
 			Assert.False(Field<Button>("cmdStart").Enabled);
 			Send("hello");
 			WaitFor(() => Log.Contains("hello\r\n"));
+			Assert.Same(window, writer);
 		}
 
 		[Fact]
@@ -129,14 +141,21 @@ namespace PptServer.Tests
 		public void Quit_EndsSlideShowClosesConnectionAndLetsNextClientConnect()
 		{
 			StartShow(2);
+			//the next client, connecting meanwhile, waits its turn
+			NetworkStream first = stream;
+			Connect();
+			Thread.Sleep(200);
+			NetworkStream next = stream;
+			stream = first;
+			Send("one");
+			Send("two");
+			WaitFor(() => Log.Contains("one\r\ntwo\r\n"));
+
 			Send("quit");
 			stream.ReadTimeout = 5000;
 			Assert.Equal(0, stream.Read(new byte[1], 0, 1));
 			Assert.Contains("slide show ended", Printed);
-
-			//a person's pause: the old client's thread ends before the next one connects
-			Field<RemoteServer>("remoteServer").clientThread.Join(5000);
-			Connect();
+			stream = next;
 			Send("again");
 			WaitFor(() => Log.Contains("again\r\n"));
 		}
@@ -152,7 +171,7 @@ namespace PptServer.Tests
 		[Fact]
 		public void Clear_EmptiesMessageLog()
 		{
-			Field<TextBox>("txtInfo").Text = "Waiting for connection...\r\n";
+			OnWindow(() => Field<TextBox>("txtInfo").Text = "Waiting for connection...\r\n");
 			Click("cmdReset_Click");
 			Assert.Equal("", Log);
 		}
@@ -160,11 +179,14 @@ namespace PptServer.Tests
 		[Fact]
 		public void ExitButton_ClosesWindowAndStopsServer()
 		{
-			form.Show();
-			Listen();
+			Start();
+			Send("hello");
+			WaitFor(() => Log.Contains("hello\r\n"));
 			Click("cmdExit_Click");
-			Assert.False(form.Visible);
+			WaitFor(() => !form.Visible);
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+			//the connected client's reader does not keep the program running
+			Assert.True(Field<RemoteServer>("remoteServer").clientThread.IsBackground);
 		}
 
 		private void Start()
@@ -179,7 +201,7 @@ namespace PptServer.Tests
 			free.Start();
 			port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
-			Field<TextBox>("txtServerPort").Text = port.ToString();
+			OnWindow(() => Field<TextBox>("txtServerPort").Text = port.ToString());
 			Click("cmdStart_Click");
 		}
 
@@ -223,7 +245,7 @@ namespace PptServer.Tests
 
 		private string Log
 		{
-			get { return Field<TextBox>("txtInfo").Text; }
+			get { return (string)form.Invoke(new Func<string>(() => Field<TextBox>("txtInfo").Text)); }
 		}
 
 		//read under the lock that the server's threads print under
@@ -253,7 +275,12 @@ namespace PptServer.Tests
 
 		private void Click(string handler)
 		{
-			typeof(Form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+			OnWindow(() => typeof(Form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty }));
+		}
+
+		private void OnWindow(Action action)
+		{
+			form.Invoke(action);
 		}
 	}
 }
