@@ -92,6 +92,11 @@ namespace PptServer
                     string data;
 
                     data = ReadString(stream);
+                    if (data == null) //the client has closed the connection
+                    {
+                        clientConn.Close();
+                        break;
+                    }
 
                     data = string.Format("{0}", data);
 
@@ -106,6 +111,10 @@ namespace PptServer
                 }
 
             }
+            catch (IOException) //the client's connection was reset
+            {
+                clientConn.Close();
+            }
         }
         //read a endofMessage terminated string from stream
         public string ReadString(Stream n)
@@ -115,7 +124,11 @@ namespace PptServer
             int inbytes;
             while (true)
             {
+                if (start == buffer.Length) //a long message, such as a stroke of many points
+                    Array.Resize(ref buffer, buffer.Length * 2);
                 inbytes = n.Read(buffer, start, 2);
+                if (inbytes == 1) //a read may end between the two bytes of a character
+                    inbytes += n.Read(buffer, start + 1, 1);
                 if (inbytes == 2)
                 {
                     if (buffer[start] == END_OF_MESSAGE && buffer[start + 1] == 0)
@@ -125,7 +138,7 @@ namespace PptServer
                 }
                 else
                 {
-                    return "";
+                    return null; //the stream has ended
                 }
                 start += inbytes;
             }

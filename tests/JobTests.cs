@@ -74,9 +74,20 @@ namespace PptServer.Tests
 			Field<TextBox>("txtInfo").TextChanged += delegate { writer = Thread.CurrentThread; };
 			Start();
 			Assert.False(Field<Button>("cmdStart").Enabled);
-			Send("hello");
-			WaitFor(() => Log.Contains("hello\r\n"));
+			//a read may end inside a character
+			byte[] hello = Encoding.Unicode.GetBytes("hello\u0003");
+			stream.Write(hello, 0, 1);
+			Thread.Sleep(200);
+			stream.Write(hello, 1, hello.Length - 1);
+			Send("there");
+			WaitFor(() => Log.Contains("hello\r\nthere\r\n"));
 			Assert.Same(window, writer);
+
+			//a client that leaves without quit frees the server for the next
+			stream.Close();
+			Connect();
+			Send("again");
+			WaitFor(() => Log.Contains("again\r\n"));
 		}
 
 		[Fact]
@@ -135,6 +146,11 @@ namespace PptServer.Tests
 			Send("0,17,34,51,68,85,102,");
 			WaitFor(() => Shown("line (162, 216) to (270, 324) on slide 1"));
 			Assert.Contains("line (54, 108) to (162, 216) on slide 1", Printed);
+
+			//a stroke of many points is a long message
+			Send("stroke");
+			Send("0," + new StringBuilder().Insert(0, "17,34,", 50) + "51,68,");
+			WaitFor(() => Shown("line (54, 108) to (162, 216) on slide 1"));
 		}
 
 		[Fact]

@@ -20,11 +20,11 @@ namespace PptServer.Tests
 		}
 
 		[Fact]
-		public void StreamEndingEarly_GivesEmptyStringOrNoFile()
+		public void StreamEndingEarly_GivesNoStringOrNoFile()
 		{
 			MemoryStream stream = new MemoryStream();
 			server.WriteString(stream, "open");
-			Assert.Equal("", server.ReadString(new MemoryStream(stream.ToArray(), 0, 4)));
+			Assert.Null(server.ReadString(new MemoryStream(stream.ToArray(), 0, 4)));
 			Assert.Null(server.readFile(new MemoryStream(new byte[3]), 4));
 		}
 	}
