@@ -207,20 +207,20 @@ namespace PptServer
 					thumbImage.Dispose();
 			    }
 			}
-			if(e.message == "run")
+			if(e.message == "run"&&pp!=null)
 			{
 				//run slide show
 		    	slideShow = pp.SlideShowSettings.Run();
 			    slideShow.View.First();
             }
-			if(e.message == "next")
+			if(e.message == "next"&&slideShow!=null)
 				slideShow.View.Next();
 
-            if (e.message == "previous")
+            if (e.message == "previous"&&slideShow!=null)
                 slideShow.View.Previous();
             if (e.message == "quit"&&slideShow!=null)
                 slideShow.View.Exit();
-			if(e.message == "stroke")
+			if(e.message == "stroke"&&slideShow!=null)
 			{
 				//get data stream
                NetworkStream stream = remoteServer.clientConn.GetStream();
@@ -308,6 +308,8 @@ namespace PptServer
               byte[] tempbuf = new byte[fileSize];
 
               tempbuf = remoteServer.readFile(stream,fileSize);
+              if (tempbuf == null) //the client left before the whole file came: the earlier upload stays
+                  return;
               
               FileStream outstr = new FileStream("C:\\fyp_presentation.ppt",
                         FileMode.Create);
@@ -317,7 +319,7 @@ namespace PptServer
               outstr.Close();
             }
 
-			  if(e.message == "exit")
+			  if(e.message == "exit"&&pptApp!=null)
 				pptApp.Quit();
 			
 		}

@@ -100,6 +100,17 @@ namespace PptServer.Tests
 			Send("saved?");
 			WaitFor(() => Log.Contains("saved?\r\n"));
 			Assert.Equal("four\n", File.ReadAllText(@"C:\fyp_presentation.ppt"));
+
+			//a client that leaves before the whole file came leaves the earlier upload as it was
+			Send("file");
+			Send(@"D:\talks\deck.ppt");
+			Send("100");
+			stream.Write(new byte[3], 0, 3);
+			stream.Close();
+			Connect();
+			Send("still there?");
+			WaitFor(() => Log.Contains("still there?\r\n"));
+			Assert.Equal("four\n", File.ReadAllText(@"C:\fyp_presentation.ppt"));
 		}
 
 		[Fact]
@@ -119,6 +130,16 @@ namespace PptServer.Tests
 				}
 				Assert.Equal(notes, Read());
 			}
+		}
+
+		[Fact]
+		public void CommandsBeforeOpenOrRun_ChangeNothing()
+		{
+			Start();
+			foreach (string early in new[] { "run", "next", "previous", "stroke", "0,17,34,51,68,", "exit", "done" })
+				Send(early);
+			WaitFor(() => Log.Contains("done\r\n"));
+			Assert.Equal("", Printed);
 		}
 
 		[Fact]
