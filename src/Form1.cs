@@ -96,7 +96,7 @@ namespace PptServer
 			this.cmdClear.Size = new System.Drawing.Size(88, 23);
 			this.cmdClear.TabIndex = 3;
 			this.cmdClear.Text = "Clear";
-			this.cmdClear.Click += new System.EventHandler(this.cmdReset_Click);
+			this.cmdClear.Click += new System.EventHandler(this.cmdClear_Click);
 			// 
 			// lblServerPort
 			// 
@@ -324,7 +324,7 @@ namespace PptServer
 			
 		}
 
-		private void cmdReset_Click(object sender, System.EventArgs e)
+		private void cmdClear_Click(object sender, System.EventArgs e)
 		{
 			txtInfo.Text = string.Empty;
 		}

@@ -209,7 +209,7 @@ namespace PptServer.Tests
 		public void Clear_EmptiesMessageLog()
 		{
 			OnWindow(() => Field<TextBox>("txtInfo").Text = "Waiting for connection...\r\n");
-			Click("cmdReset_Click");
+			Click("cmdClear_Click");
 			Assert.Equal("", Log);
 		}
 
