@@ -150,7 +150,7 @@ namespace PptServer
 			
 			remoteServer = new RemoteServer(int.Parse(txtServerPort.Text));
 			remoteServer.StartServer();
-			remoteServer.myEvent += new RemoteServer.EventDelegate(RemoteServer_MessageReceived);
+			remoteServer.MessageReceived += new RemoteServer.EventDelegate(RemoteServer_MessageReceived);
 		}
 
 		private void RemoteServer_MessageReceived(object sender, RemoteServerEventArgs e)

@@ -205,14 +205,14 @@ namespace PptServer
 
         //take event handler from form which will be executed
         //everytime server receives a new message 
-        public event EventDelegate myEvent;
+        public event EventDelegate MessageReceived;
 
 
 
         public void issueEvent(RemoteServerEventArgs args)
         {
             //send a message back to form
-            EventDelegate handler = myEvent;
+            EventDelegate handler = MessageReceived;
             if (handler != null)
                 handler(this, args);
         }
