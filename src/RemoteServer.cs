@@ -106,7 +106,7 @@ namespace PptServer
             }
             catch (SocketException exp)
             {
-                if (exp.ErrorCode == 10048)
+                if (exp.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                 }
 
@@ -194,7 +194,7 @@ namespace PptServer
             }
             catch (SocketException exp)
             {
-                if (exp.ErrorCode == 10048)
+                if (exp.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                 }
 
@@ -245,7 +245,7 @@ namespace PptServer
             }
             catch (SocketException exp)
             {
-                if (exp.ErrorCode == 10048)
+                if (exp.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     ShowMessage("Error, port in use");
                 }
@@ -273,7 +273,7 @@ namespace PptServer
             }
             catch (SocketException exp)
             {
-                if (exp.ErrorCode == 10048)
+                if (exp.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     ShowMessage("Error, port in use");
                 }
