@@ -88,7 +88,6 @@ namespace PptServer
                 {
                     NetworkStream stream = clientConn.GetStream();
 
-                    string text;
                     string data;
 
                     data = ReadString(stream);
@@ -98,10 +97,7 @@ namespace PptServer
                         break;
                     }
 
-                    data = string.Format("{0}", data);
-
-                    text = data;
-                    parseMessage(text);
+                    parseMessage(data);
                 }
             }
             catch (SocketException exp)
@@ -143,11 +139,10 @@ namespace PptServer
                 start += inbytes;
             }
             UnicodeEncoding uni = new UnicodeEncoding();
-            int numchars = (uni.GetCharCount(buffer, 0, start));
+            int numchars = uni.GetCharCount(buffer, 0, start);
             char[] retChar = new char[numchars];
             uni.GetChars(buffer, 0, start, retChar, 0);
-            string retString = new string(retChar);
-            return retString;
+            return new string(retChar);
         }
 
         //read numbytes info from stream
@@ -219,12 +214,7 @@ namespace PptServer
 
         private void ShowMessage(String message)
         {
-            RemoteServerEventArgs args;
-            int buffer = message.Length;
-
-            args = new RemoteServerEventArgs(message, buffer);
-
-            issueEvent(args);
+            issueEvent(new RemoteServerEventArgs(message, message.Length));
 
 
         }
