@@ -180,7 +180,7 @@ namespace PptServer
 				remoteServer.SendMessage(slideCount.ToString());
 				thumbHeight = 170;
 				Image orgImage1 = Image.FromFile(path + "1.jpg");
-				thumbWidth = (float) thumbHeight*orgImage1.Width/orgImage1.Height;
+				thumbWidth = thumbHeight*orgImage1.Width/orgImage1.Height;
 				  
 				for(int i = 1 ; i <= slideCount ; i++)
 				{
@@ -293,7 +293,6 @@ namespace PptServer
                data = remoteServer.ReadString(stream);
 
                data = string.Format("{0}", data);
-			   text = data;
 			   string[] split = data.Split(delimiter);
 				int splitNum = split.GetLength(0);
 
@@ -305,9 +304,7 @@ namespace PptServer
 
                int fileSize = Convert.ToInt32(data);
 
-              byte[] tempbuf = new byte[fileSize];
-
-              tempbuf = remoteServer.readFile(stream,fileSize);
+              byte[] tempbuf = remoteServer.readFile(stream,fileSize);
               if (tempbuf == null) //the client left before the whole file came: the earlier upload stays
                   return;
               
